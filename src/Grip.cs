@@ -170,4 +170,9 @@ namespace StabbyMcStabface
 
         internal static bool IsStabbyOffHand(ItemData item) => IsMelee(item) || IsThrowable(item);
     }
+
+    /// <summary>
+    /// The weapon families that FamilyOf sorts plain melee weapons into; None for anything else.
+    /// </summary>
+    internal enum Family { None, Sword, Greatsword, Axe, Battleaxe, Mace, Sledge, Atgeir, Spear, Knife, Pickaxe }
 }

@@ -47,7 +47,7 @@ namespace StabbyMcStabface
 
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }
