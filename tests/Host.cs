@@ -48,7 +48,7 @@ internal static class Host
         Player.m_dead = Player.m_swimming = Player.m_dodging = false;
         Player.Load();
         Player.m_messages.Clear();
-        Game.Frame(0.02f);
+        Game.Frame(1f);
         return Player;
     }
 
