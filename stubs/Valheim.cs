@@ -287,10 +287,10 @@ public class ObjectDB : MonoBehaviour
             }
             if (ranged.m_consumeItem || ranged.m_bowDraw || ranged.m_requiresReload) ranged.m_attackType = Attack.AttackType.Projectile;
 
-            // The model: one thin box along y, its grip a little below the middle.
+            // The model: one thin box along y, its grip 0.2 m below the middle.
             var attach = new GameObject("attach");
             attach.transform.SetParent(prefab.transform, false);
-            attach.AddComponent<MeshFilter>().sharedMesh = Box(name, new Vector3(0, length * 0.15f, 0), new Vector3(0.03f, length, 0.04f));
+            attach.AddComponent<MeshFilter>().sharedMesh = Box(name, new Vector3(0, 0.2f, 0), new Vector3(0.03f, length, 0.04f));
             attach.AddComponent<MeshRenderer>();
             if (type == One || type == Two) attach.AddComponent<MeleeWeaponTrail>();
             m_items.Add(prefab);

@@ -363,3 +363,30 @@ internal static class VisEquipment_Awake_Patch
         BackJoints.Left.Add(__instance, set);
     }
 }
+
+/// <summary>
+/// A hidden item that the mod put into the left hand hangs on the mirrored left holder that
+/// matches the vanilla one it went to, keeping its local pose; from the tool holder it is carried
+/// across to the other hip.
+/// </summary>
+[HarmonyPatch(typeof(VisEquipment), "AttachBackItem")]
+internal static class VisEquipment_AttachBackItem_Patch
+{
+    private static void Postfix(VisEquipment __instance, bool rightHand, GameObject __result)
+    {
+        if (rightHand || __result == null || !BackJoints.Left.TryGetValue(__instance, out var set)) return;
+        var humanoid = __instance.GetComponent<Humanoid>();
+        if (humanoid == null || !Grip.IsStabbyOffHand(Refs.HiddenLeft(humanoid))) return;
+
+        var holder = __result.transform.parent;
+        var left = holder == __instance.m_backMelee ? set.Melee
+            : holder == __instance.m_backTwohandedMelee ? set.TwoHanded
+            : holder == __instance.m_backAtgeir ? set.Atgeir
+            : holder == __instance.m_backTool ? set.Tool : null;
+        if (left == null) return;
+        __result.transform.SetParent(left, false);
+        // The body's middle plane is kept in the holder's parent space.
+        if (left == set.Tool)
+            Hip.CarryAcross(__result, left.parent.TransformPoint(set.MidPoint), left.parent.TransformDirection(set.MidNormal));
+    }
+}
