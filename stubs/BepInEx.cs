@@ -27,8 +27,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
@@ -88,11 +87,11 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _source;
+        public ManualLogSource(string sourceName) { _source = sourceName; }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{_source}] {data}");
     }
 }
 
@@ -189,7 +188,6 @@ namespace BepInEx.Configuration
         private bool _reloading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public ICollection<ConfigDefinition> Keys => _entries.Values.Select(e => e.Definition).ToList();
         public ConfigEntryBase this[ConfigDefinition key] => _entries[(key.Section, key.Key)];
 
@@ -244,7 +242,7 @@ namespace BepInEx.Configuration
             finally { _reloading = false; }
         }
 
-        internal void SaveOnSet() { if (SaveOnConfigSet && !_reloading) Save(); }
+        internal void SaveOnSet() { if (!_reloading) Save(); }
 
         public void Save()
         {

@@ -103,7 +103,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime;
+        public static float time;
     }
 
     public class Object
@@ -179,13 +179,10 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         internal virtual Component CopyFor(GameObject owner) => (Component)MemberwiseClone();
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -288,7 +285,6 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (var b in Live.ToArray())
                 if (b) Call(b, "Update");

@@ -80,7 +80,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name = "";
             public ItemType m_itemType;
             public Attack m_attack = new Attack(), m_secondaryAttack = new Attack();
             public bool m_tamedOnly, m_useDurability = true;
@@ -262,7 +261,6 @@ public class ObjectDB : MonoBehaviour
         {
             var prefab = new GameObject(name);
             var s = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
-            s.m_name = "$item_" + name.ToLowerInvariant();
             s.m_itemType = type; s.m_skillType = skill; s.m_animationState = pose;
             s.m_attack = new Attack
             {
