@@ -191,7 +191,7 @@ namespace UnityEngine
         public Vector3 localScale = new Vector3(1, 1, 1);
         public Transform parent { get; private set; }
         internal readonly List<Transform> children = new List<Transform>();
-        public new string name { get => gameObject.name; set => gameObject.name = value; }
+        public new string name => gameObject.name;
 
         internal IEnumerable<Transform> Subtree() => new[] { this }.Concat(children.SelectMany(c => c.Subtree()));
 
