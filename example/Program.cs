@@ -127,13 +127,13 @@ void State()
 }
 
 // Where an item instance hangs: its holder, its long axis and the centre of its mesh in the holder's
-// space, its place in the world, and whether its trails emit.
+// space, its place and long axis in the world, and whether its trails emit.
 void Show(string what, GameObject item)
 {
     if (!item) return;
     var t = item.transform;
     var centre = t.parent.InverseTransformPoint(item.GetComponentsInChildren<MeshRenderer>()[0].bounds.center);
     var trails = item.GetComponentsInChildren<MeleeWeaponTrail>();
-    Console.WriteLine($"{what}: on {t.parent.name}, axis {t.localRotation * Vector3.up}, centre {centre}, world {t.position}"
+    Console.WriteLine($"{what}: on {t.parent.name}, axis {t.localRotation * Vector3.up}, centre {centre}, world {t.position}, world axis {t.up}"
                       + (trails.Length > 0 ? ", trails " + (trails.Any(x => x.Emit) ? "on" : "off") : ""));
 }

@@ -326,21 +326,22 @@ public class VisEquipment : MonoBehaviour
         var hips = Joint(transform, "Hips", new Vector3(0, 1.0f, 0));
         m_rightHand = Joint(transform, "RightHand", new Vector3(0.35f, 1.0f, 0.2f));
         m_leftHand = Joint(transform, "LeftHand", new Vector3(-0.35f, 1.0f, 0.2f));
-        m_backMelee = Joint(spine, "BackMelee", new Vector3(0.1f, 0.1f, -0.15f), 30);
-        m_backTwohandedMelee = Joint(spine, "BackTwohandedMelee", new Vector3(0.05f, 0.2f, -0.18f), 20);
-        m_backAtgeir = Joint(spine, "BackAtgeir", new Vector3(0.05f, 0.1f, -0.2f), 15);
+        m_backMelee = Joint(spine, "BackMelee", new Vector3(0.1f, 0.1f, -0.15f), 30, 90);
+        m_backTwohandedMelee = Joint(spine, "BackTwohandedMelee", new Vector3(0.05f, 0.2f, -0.18f), 20, 90);
+        m_backAtgeir = Joint(spine, "BackAtgeir", new Vector3(0.05f, 0.1f, -0.2f), 15, 90);
         m_backShield = Joint(spine, "BackShield", new Vector3(0, 0, -0.22f));
         m_backBow = Joint(spine, "BackBow", new Vector3(-0.05f, 0.1f, -0.2f), -20);
         m_backTool = Joint(hips, "BackTool", new Vector3(0.2f, 0, -0.05f), 10);
         Instances.Add(this);
     }
 
-    private static Transform Joint(Transform parent, string name, Vector3 at, float tilt = 0)
+    /// <summary>A joint leaned by tilt about forward; the weapon holders are turned flat against the back first.</summary>
+    private static Transform Joint(Transform parent, string name, Vector3 at, float tilt = 0, float turn = 0)
     {
         var t = new GameObject(name).transform;
         t.SetParent(parent, false);
         t.localPosition = at;
-        t.localRotation = Quaternion.AngleAxis(tilt, Vector3.forward);
+        t.localRotation = Quaternion.AngleAxis(tilt, Vector3.forward) * Quaternion.AngleAxis(turn, Vector3.up);
         return t;
     }
 
