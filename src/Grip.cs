@@ -163,9 +163,9 @@ namespace StabbyMcStabface
             }
             else return false;
             // The throwable and shield/torch cases end here: the right item must be native
-            // one-handed, or melee allowed into one hand.
+            // one-handed, or melee that may be held in one hand.
             return NativeHands(right) == 1
-                || (IsMelee(right) && StabbyConfig.TwoHandedInOne.Value);
+                || CanHoldWith(right, 1);
         }
 
         internal static bool IsStabbyOffHand(ItemData item) => IsMelee(item) || IsThrowable(item);

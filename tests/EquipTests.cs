@@ -96,6 +96,16 @@ public class EquipTests
         p.EquipItem(shield);
         Assert.Same(battleaxe, p.m_rightItem);
         Assert.Same(shield, p.m_leftItem);
+
+        // A pickaxe has no one-handed moves, so nothing but an off-hand weapon goes beside it.
+        Host.Fresh();
+        StabbyMcStabface.StabbyConfig.ExcludedItems.Value = "";
+        var pickaxe = Host.Equip("PickaxeIron");
+        Host.Equip("SwordIron");
+        Host.Equip("ShieldWood");
+        Assert.Null(p.m_rightItem);
+        p.EquipItem(pickaxe);
+        Assert.Same(Host.Equip("BombOoze"), p.m_rightItem);
     }
 
     [Fact]
