@@ -11,6 +11,7 @@ using N = System.Numerics;
 namespace UnityEngine
 {
     public enum KeyCode { None = 0, G = 103, I = 105, LeftAlt = 308 }
+    public enum Space { World, Self }
 
     public struct Vector3
     {
@@ -235,8 +236,12 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => rotation.inverse * d;
-        /// <summary>About an axis in the transform's own space.</summary>
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        /// <summary>About an axis in the transform's own space, or the world's.</summary>
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        {
+            if (relativeTo == Space.World) rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+            else localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        }
     }
 
     public class Mesh : Object

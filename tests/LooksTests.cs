@@ -71,6 +71,8 @@ public class LooksTests
         p.HideHandItems();
         Assert.Equal("BackMelee_stabbyLeft", Vis.m_leftBackItemInstance.transform.parent.name);
         Near(Vis.m_rightBackItemInstance.transform.position - new Vector3(0.2f, 0, 0), Vis.m_leftBackItemInstance.transform.position);
+        // Tilted across the back: about the body's forward axis, not the holder's own.
+        Near(Quaternion.AngleAxis(25f, Vis.transform.forward) * Vis.m_backMelee.rotation * Vector3.up, Vis.m_leftBackItemInstance.transform.parent.up);
 
         Host.Fresh();
         Host.Equip("KnifeCopper");

@@ -34,7 +34,7 @@ internal static class BackJoints
         mirror.localScale = original.localScale;
         // Moved beside the original spot and tilted across the back.
         mirror.position -= body.right * 0.2f;
-        mirror.Rotate(body.forward, 25f);
+        mirror.Rotate(body.forward, 25f, Space.World);
         return mirror;
     }
 }
