@@ -19,8 +19,8 @@ internal static class StabbySync
     /// The minimum equals the current version and the mod is required, so peers need it at 0.1.1 or
     /// later.
     /// </summary>
-    internal static readonly ServerSync.ConfigSync Instance = new("weldevex.stabbymcstabface")
-    { DisplayName = "StabbyMcStabface", CurrentVersion = "0.1.1", MinimumRequiredVersion = "0.1.1", ModRequired = true };
+    internal static readonly ServerSync.ConfigSync Instance = new(Plugin.Guid)
+    { DisplayName = Plugin.Name, CurrentVersion = Plugin.Version, MinimumRequiredVersion = Plugin.Version, ModRequired = true };
 
     // AddConfigEntry is generic over the setting's type, so it is reached by
     // reflection.
