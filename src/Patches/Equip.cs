@@ -107,8 +107,8 @@ internal static class EquipRules
         // An item that was hidden from the left hand, or saved as held in it,
         // goes back into the left hand.
         if ((item == StowedLeft
-                || (Loading && item.m_customData.TryGetValue("stabby.hand", out var hands)
-                    && hands == "left"))
+                || (Loading && item.m_customData.TryGetValue(Grip.HandKey, out var hand)
+                    && hand == "left"))
             && left == null && Grip.CanSitBeside(right, item))
             return Place.Left;
         if ((melee || throwable) && right == null && left != null
@@ -175,7 +175,7 @@ internal static class EquipRules
                 // Set again after the unequip above, because the item is still held, now in the
                 // left hand, and that hand is saved.
                 right.m_equipped = true;
-                right.m_customData["stabby.hand"] = "left";
+                right.m_customData[Grip.HandKey] = "left";
             }
             Refs.Right.Invoke(player) = item;
         }
@@ -233,8 +233,8 @@ internal static class Humanoid_EquipItem_Patch
         if (!__result || item == null || __instance != Player.m_localPlayer) return;
         // Record which hand the item ended up in.
         var left = Refs.Left.Invoke(__instance);
-        if (left == item) item.m_customData["stabby.hand"] = "left";
-        else item.m_customData.Remove("stabby.hand");
+        if (left == item) item.m_customData[Grip.HandKey] = "left";
+        else item.m_customData.Remove(Grip.HandKey);
     }
 }
 
@@ -345,8 +345,8 @@ internal static class Keys
         Refs.Right.Invoke(player) = left;
         Refs.Left.Invoke(player) = right;
         // The saved hands follow the swap, so loading puts the items back the same way round.
-        right.m_customData["stabby.hand"] = "left";
-        left.m_customData.Remove("stabby.hand");
+        right.m_customData[Grip.HandKey] = "left";
+        left.m_customData.Remove(Grip.HandKey);
 
         Refs.SetupEquipment.Invoke(player);
         Refs.TriggerEquipEffect.Invoke(player, left);
@@ -377,9 +377,9 @@ internal static class Humanoid_SetupAnimationState_Patch
         if (left != null && !Grip.IsThrowable(left)) return;
 
         if (Donors.ForGrip(right, Grip.EffectiveHands(right, left),
-            out var poles, out _))
+            out var donor, out _))
         {
-            Refs.SetAnimationState.Invoke(__instance, poles.m_animationState);
+            Refs.SetAnimationState.Invoke(__instance, donor.m_animationState);
             return;
         }
         // With a throwable in the left hand and no borrowed pose, the right weapon's own pose is
@@ -439,10 +439,10 @@ internal static class Humanoid_GetAttackDrawPercentage_Patch
             || weapon.m_shared.m_skillType != Skills.SkillType.Bows) return;
 
         var durMin = weapon.m_shared.m_attack.m_drawDurationMin;
-        var good = __instance.GetSkillFactor(weapon.m_shared.m_skillType);
+        var skill = __instance.GetSkillFactor(weapon.m_shared.m_skillType);
         // Full skill shortens the draw to a fifth of the minimum. For example, a minimum of 2.5 s
         // at half skill gives 1.5 s, which is then multiplied by the factor.
-        var time = Mathf.Lerp(durMin, durMin * 0.2f, good)
+        var time = Mathf.Lerp(durMin, durMin * 0.2f, skill)
             * StabbyConfig.BowDrawTime.Value;
         // A time of zero or less counts as fully drawn. Otherwise, 0.75 s drawn against 1.5 s
         // gives 0.5.
@@ -486,7 +486,7 @@ internal static class Hands
         Refs.Right.Invoke(player) = left;
         Refs.Left.Invoke(player) = null;
         // The item is no longer held left, so its saved hand is cleared.
-        left.m_customData.Remove("stabby.hand");
+        left.m_customData.Remove(Grip.HandKey);
         Refs.SetupEquipment.Invoke(player);
     }
 
