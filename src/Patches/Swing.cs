@@ -96,18 +96,17 @@ internal static class Humanoid_StartAttack_Patch
 
         if (!Donors.IsUntouched(right, secondaryAttack)) return true;
 
-        ItemDrop.ItemData.SharedData sharedFrom, secondaryFrom;
+        ItemDrop.ItemData.SharedData primaryFrom, secondaryFrom;
         Swing.Kind kind;
-        var partner = left;
-        if (partner != null && Grip.PairAllowed(right, partner))
+        if (left != null && Grip.PairAllowed(right, left))
         {
-            sharedFrom = secondaryFrom = Donors.ForPair(right, partner);
-            if (sharedFrom == null) return true;
+            primaryFrom = secondaryFrom = Donors.ForPair(right, left);
+            if (primaryFrom == null) return true;
             kind = Swing.Kind.Pair;
         }
         else
         {
-            if (!Donors.ForGrip(right, Grip.EffectiveHands(right, partner), out sharedFrom, out secondaryFrom)) return true;
+            if (!Donors.ForGrip(right, Grip.EffectiveHands(right, left), out primaryFrom, out secondaryFrom)) return true;
             kind = Swing.Kind.Grip;
         }
 
@@ -115,11 +114,11 @@ internal static class Humanoid_StartAttack_Patch
         // The weapon's own attacks are saved before one is replaced. The finalizer puts them back
         // even if StartAttack throws.
         __state.Shared = shared; __state.Primary = shared.m_attack; __state.SecondaryAttack = shared.m_secondaryAttack;
-        Swing.Current = kind; Swing.Secondary = secondaryAttack; Swing.Owner = __instance; Swing.Right = right; Swing.Left = partner;
-        Swing.LeftOwnAttack = partner?.m_shared.m_attack;
-        Swing.LeftHits = kind == Swing.Kind.Pair && Grip.IsMelee(partner);
+        Swing.Current = kind; Swing.Secondary = secondaryAttack; Swing.Owner = __instance; Swing.Right = right; Swing.Left = left;
+        Swing.LeftOwnAttack = left?.m_shared.m_attack;
+        Swing.LeftHits = kind == Swing.Kind.Pair && Grip.IsMelee(left);
         if (secondaryAttack) shared.m_secondaryAttack = Donors.Borrow(secondaryFrom.m_secondaryAttack, __state.SecondaryAttack, __state.Primary);
-        else                 shared.m_attack          = Donors.Borrow(sharedFrom.m_attack,          __state.Primary, __state.Primary);
+        else                 shared.m_attack          = Donors.Borrow(primaryFrom.m_attack,         __state.Primary, __state.Primary);
         return true;
     }
 
