@@ -221,7 +221,7 @@ internal static class VisEquipment_PolearmEndForEnd_Patch
 
         if (!Shaft.Of(instance, t, out var localCentre, out var localAxis,
                 out var localLength, out _)
-            || !DonorShaft(out var myCentre, out var myAxis, out var myLength))
+            || !DonorShaft(out var donorCentre, out var donorAxis, out var donorLength))
         {
             turned.EndForEnd = turned.Rest
                 * Quaternion.AngleAxis(180f, Thinnest(bounds.size));
@@ -229,10 +229,10 @@ internal static class VisEquipment_PolearmEndForEnd_Patch
         }
 
         // Turned about an axis across the spear's shaft.
-        var azis = Thinnest(bounds.size);
+        var thinnest = Thinnest(bounds.size);
         // The thinnest axis with its part along the shaft removed, so the half turn reverses the
         // shaft. When that axis lies along the shaft, any axis across the shaft is used instead.
-        var around = azis - Vector3.Dot(azis, localAxis) * localAxis;
+        var around = thinnest - Vector3.Dot(thinnest, localAxis) * localAxis;
         if (around.sqrMagnitude < 1e-4f)
             around = Vector3.Cross(localAxis,
                 Mathf.Abs(localAxis.y) < 0.9f ? Vector3.up : Vector3.right);
@@ -242,18 +242,18 @@ internal static class VisEquipment_PolearmEndForEnd_Patch
         var afterTurn = turned.EndForEnd * localAxis;
         // The shaft direction is flipped if needed, so the rotation onto the donor's axis is the
         // smaller one.
-        if (Vector3.Dot(afterTurn, myAxis) < 0f) afterTurn = -afterTurn;
-        turned.EndForEnd = Quaternion.FromToRotation(afterTurn, myAxis) * turned.EndForEnd;
+        if (Vector3.Dot(afterTurn, donorAxis) < 0f) afterTurn = -afterTurn;
+        turned.EndForEnd = Quaternion.FromToRotation(afterTurn, donorAxis) * turned.EndForEnd;
 
         // The grip sits at the same share along the spear as along the donor.
         var height = Mathf.Clamp(
-            -(Vector3.Dot(myCentre, myAxis) - myLength / 2f) / myLength,
+            -(Vector3.Dot(donorCentre, donorAxis) - donorLength / 2f) / donorLength,
             0.1f, 0.9f);
         // The grip share is kept between 0.1 and 0.9. For example, a donor centre 0.3 m along a 2
         // m shaft gives 0.35. A 1.6 m spear then has its centre 0.8 − 0.56 = 0.24 m along the axis
         // from the point of the donor's shaft line nearest the hand.
-        var target = myCentre - Vector3.Dot(myCentre, myAxis) * myAxis
-            + (localLength / 2f - height * localLength) * myAxis;
+        var target = donorCentre - Vector3.Dot(donorCentre, donorAxis) * donorAxis
+            + (localLength / 2f - height * localLength) * donorAxis;
         // Chosen so the spear's centre lands on the target after the rotation.
         turned.EndForEndPosition = target - turned.EndForEnd * localCentre;
         return turned;
