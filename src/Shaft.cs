@@ -20,7 +20,7 @@ internal static class Shaft
     internal static bool Of(GameObject model, Transform space, out Vector3 centre, out Vector3 axis, out float length, out string how)
     {
         axis = centre = Vector3.zero; length = 0f; how = "nothing to measure";
-        var rest = new List<Vector3>();
+        var vertices = new List<Vector3>();
         bool everyVertex = true;
         MeshFilter longest = null;
         float longestLength = 0f;
@@ -45,12 +45,12 @@ internal static class Shaft
             // longest mesh is still tracked.
             if (!mesh.isReadable) { everyVertex = false; continue; }
 
-            foreach (var v in mesh.vertices) rest.Add(toSpace.MultiplyPoint3x4(v));
+            foreach (var v in mesh.vertices) vertices.Add(toSpace.MultiplyPoint3x4(v));
         }
 
         // Fewer than 8 vertices in all falls back to the longest mesh.
-        if (everyVertex && rest.Count >= 8)
-        { how = $"from {rest.Count} vertices"; return Fit(rest, out centre, out axis, out length); }
+        if (everyVertex && vertices.Count >= 8)
+        { how = $"from {vertices.Count} vertices"; return Fit(vertices, out centre, out axis, out length); }
         if (longest == null) return false;
 
         var m = space.worldToLocalMatrix * longest.transform.localToWorldMatrix;
